@@ -11,7 +11,7 @@ internal class LicenseUpdater(GlobalAppSettings appSettings, ClientSettingsProvi
     {
         if (key.Kind == LicenseKeyKind.Partial)
         {
-            var terms = clientSettingsProvider.GetLicenseTerms(key.Prefix, key.Suffix);
+            var terms = clientSettingsProvider.GetLicenseStatus(key.Prefix, key.Suffix);
             if (terms == null)
             {
                 throw new InvalidOperationException("Booting ManicTime client with unknown WebAppId");

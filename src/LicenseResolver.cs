@@ -49,7 +49,7 @@ internal class LicenseResolver
             return LicenseInfo.rqv;
         }
 
-        LicenseTerms terms = this.clientSettingsProvider.__n71394a12a41de5bfdcc1a7e6(licenseKey.Prefix, licenseKey.Suffix);
+        LicenseTerms terms = this.clientSettingsProvider.GetLicenseStatus(licenseKey.Prefix, licenseKey.Suffix);
         int hasTerms;
         if (terms == (LicenseTerms)null)
         {
@@ -68,4 +68,6 @@ internal class LicenseResolver
 
         return new LicenseInfo(licenseKey, terms);
     }
+
+    public LicenseInfo GetRestrictionsOrNull() => Resolve();
 }

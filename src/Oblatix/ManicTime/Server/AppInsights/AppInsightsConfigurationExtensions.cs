@@ -31,9 +31,7 @@ public static class AppInsightsConfigurationExtensions
 				builder.Use(next => new ExtendedSamplingTelemetryProcessor(next, settings.ExcludedCategories, settings.ExcludedMinSeverityLevel));
 			}
 
-			// UseSampling takes excluded telemetry types as one semicolon-delimited string, so
-			// this comma join may not match it.
-			var types = settings.ExcludedTypes is null ? null : string.Join(",", settings.ExcludedTypes);
+			var types = settings.ExcludedTypes is null ? null : string.Join(";", settings.ExcludedTypes);
 			builder.UseSampling(settings.Percentage!.Value, types);
 			// The chain takes effect only after Build.
 			builder.Build();

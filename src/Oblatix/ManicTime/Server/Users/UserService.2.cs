@@ -10,67 +10,10 @@ namespace Oblatix.ManicTime.Server.Users
     using System.Threading.Tasks;
     using Oblatix.ManicTime.Shared.Users;
     using Oblatix.ManicTime.Shared.Database;
+    using Oblatix.ManicTime.Shared.Logging;
 
     public partial class UserService : IUserService
     {
-        public async Task<ServerUser> ForgetPasswordAsync(
-            ManicTimeUser manicTimeUser,
-            CancellationToken cancellationToken)
-        {
-            // Here newResetPassword is false, unlike the two reset variants below.
-            return await SetPasswordResetSecret(manicTimeUser, newResetPassword: false, cancellationToken);
-        }
-
-        public async Task<ServerUser> ResetPasswordAsync(
-            ManicTimeUser manicTimeUser,
-            CancellationToken cancellationToken)
-        {
-            return await SetPasswordResetSecret(manicTimeUser, newResetPassword: true, cancellationToken);
-        }
-
-        public async Task<ServerUser> ResetPasswordHardAsync(
-            ManicTimeUser manicTimeUser,
-            CancellationToken cancellationToken)
-        {
-            // Same as ResetPasswordAsync but with hardReset set.
-            return await SetPasswordResetSecret(manicTimeUser, newResetPassword: true, cancellationToken, hardReset: true);
-        }
-
-        public async Task ChangeUserEmailAsync(
-            int userId,
-            string email,
-            CancellationToken cancellationToken)
-        {
-            // The e-mail is replaced as given. An id that doesn't match any row changes nothing.
-            const string commandText = """
-                update users with (updlock)
-                set email = @email
-                where id = @userId
-                """;
-
-            await using var dbContext = ManicTimeMasterDatabase.CreateContext();
-            await dbContext.Connection.ExecuteAsync(commandText, new { userId, email });
-        }
-
-        public async Task RemoveAllExpiredPasswordResetsAsync(CancellationToken cancellationToken)
-        {
-            // The comparison is strict, so a reset that expires at exactly @now stays until the
-            // next run. Clearing both columns together keeps a secret from being left without an
-            // expiry.
-            const string commandText = """
-                update users with (updlock)
-                set
-                    password_reset_secret = null,
-                    password_reset_expires = null
-                where password_reset_expires is not null and password_reset_expires < @now
-                """;
-
-            await using var dbContext = ManicTimeMasterDatabase.CreateContext();
-            // DateTimeOffset.Now carries the server's offset, so the comparison follows the stored
-            // offset.
-            await dbContext.Connection.ExecuteAsync(commandText, new { now = DateTimeOffset.Now });
-        }
-
         public async Task SetMailErrorAsync(int userId, string mailError, CancellationToken cancellationToken)
         {
             // Each call replaces the last description and time. Only the latest error is kept.
@@ -85,38 +28,6 @@ namespace Oblatix.ManicTime.Server.Users
 
             await using var dbContext = ManicTimeMasterDatabase.CreateContext();
             await dbContext.Connection.ExecuteAsync(commandText, new { userId, mailError, now = DateTimeOffset.Now });
-        }
-
-        /// <summary>
-        /// This is limited to Windows, because the directory details come from Windows imports.
-        /// </summary>
-        [SupportedOSPlatform("windows")]
-        private async Task UpdateUserDetailsFromActiveDirectoryAsync(ServerUser user, CancellationToken cancellationToken)
-        {
-            // A refresh from the directory also clears any mail error, since the e-mail address
-            // may have changed.
-            const string commandText = """
-                update users with (updlock)
-                set
-                    full_name = @fullName,
-                    username = @username,
-                    number_of_users = @numberOfUsersInGroup,
-                    email = @email,
-                    has_mail_error = 0,
-                    last_mail_error_description = null,
-                    last_mail_error_occurred_at = null
-                where id = @userId
-                """;
-
-            await using var dbContext = ManicTimeMasterDatabase.CreateContext();
-            await dbContext.Connection.ExecuteAsync(commandText, new
-                    {
-                        user.UserId,
-                        user.FullName,
-                        user.Username,
-                        user.NumberOfUsersInGroup,
-                        user.Email,
-                    });
         }
 
         private async Task RemoveAllUserReferencesAsync(ServerUser user, CancellationToken cancellationToken)
@@ -278,23 +189,6 @@ namespace Oblatix.ManicTime.Server.Users
             await dbContext.Connection.ExecuteAsync(commandText, new { userId });
         }
 
-        private async Task DeleteUserTimelinesAsync(int userId, CancellationToken cancellationToken)
-        {
-            // Timeline items are deleted before their timelines because the items refer to them.
-            const string commandText = """
-                delete dti
-                from data_timeline_item dti
-                    inner join data_timeline dt on dti.data_timeline_id = dt.id
-                    where dt.user_id = @userId
-                delete dt
-                from data_timeline dt
-                    where dt.user_id = @userId
-                """;
-
-            await using var dbContext = ManicTimeMasterDatabase.CreateContext();
-            await dbContext.Connection.ExecuteAsync(commandText, new { userId });
-        }
-
         public IUserSource CreateUserSource(
             string username,
             string? displayName = null,
@@ -318,36 +212,9 @@ namespace Oblatix.ManicTime.Server.Users
 
             // Stored data is removed before the category assignment service hears about it. If the
             // delete throws, the service is not told.
-            await RemoveAllUserReferencesAsync(serverUser, cancellationToken);
+            await RemoveAllUserReferences(serverUser, cancellationToken);
             await categoryAutomaticAssignmentService.OnUserRemovedAsync(serverUser.Id.Value, cancellationToken);
             return serverUser;
-        }
-
-        public async Task<bool> IsUserCountBelowLicenseLimitAsync(CancellationToken cancellationToken = default)
-        {
-            var (licenseState, errorMessage) = await manicTimeLicense.GetLicenseStateAsync(cancellationToken);
-            // Any error reading the license denies the check rather than allowing it.
-            if (errorMessage is not null)
-            {
-                logger.Error($"Error during getting license state! ({errorMessage})");
-                return false;
-            }
-
-            logger.Debug($"License state is {licenseState}.");
-            // An expired license still allows seats up to its limit. Every other state gives
-            // false.
-            if (licenseState is ServerLicenseState.LicensedValid or ServerLicenseState.LicensedExpired)
-            {
-                var countOfUsers = await manicTimeLicense.GetUsersCountAsync(cancellationToken);
-                logger.Debug($"License is valid. Level limit is {countOfUsers.MultiUserServerProductLevelLimit}, used {countOfUsers.Used}.");
-                // A limit or count of int.MaxValue gives false. Otherwise there must be a free
-                // seat: a limit of 10 with 9 used gives true, and with 10 used gives false.
-                return countOfUsers is { MultiUserServerProductLevelLimit: < int.MaxValue, Used: < int.MaxValue } &&
-                    countOfUsers.Used < countOfUsers.MultiUserServerProductLevelLimit;
-            }
-
-            logger.Debug("License is invalid.");
-            return false;
         }
 
         public async Task<Dictionary<int, IReadOnlySet<ServerUserOperation>>> GetAllowedOperationsAsync(

@@ -29,7 +29,7 @@ namespace Oblatix.ManicTime.Server.Users
             // References are cleared using the user as returned by the save, after it is marked
             // deleted.
             user = await _userDatabase.SaveAsync(user.Delete(), cancellationToken).ConfigureAwait(false);
-            await RemoveAllUserReferencesAsync(user, cancellationToken).ConfigureAwait(false);
+            await RemoveAllUserReferences(user, cancellationToken).ConfigureAwait(false);
         }
 
         private async Task DeleteCustomWorkTimeAsync(int userId, CancellationToken cancellationToken)

@@ -22,7 +22,7 @@ namespace Oblatix.ManicTime.Server.Users
             
             foreach (ServerUser user in deletedUsers)
             {
-                await RemoveAllUserReferencesAsync(user, cancellationToken).ConfigureAwait(false);
+                await RemoveAllUserReferences(user, cancellationToken).ConfigureAwait(false);
             }
         }
 

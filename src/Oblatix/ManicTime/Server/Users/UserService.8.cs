@@ -75,7 +75,7 @@ namespace Oblatix.ManicTime.Server.Users
                         team.RemoveMember(user.UserId),
                         cancellationToken).ConfigureAwait(false);
 
-            await DeleteCustomWorkTimeSettingsAsync(user.UserId, cancellationToken).ConfigureAwait(false);
+            await DeleteCustomWorkTimeAsync(user.UserId, cancellationToken).ConfigureAwait(false);
             await _screenshotsDiagnosticsService.DeleteScreenshotsForUserAsync(user.UserId.ToString(), cancellationToken).ConfigureAwait(false);
 
             {

@@ -60,6 +60,9 @@ namespace Oblatix.ManicTime.Server.Users
         private readonly AssignmentUpdaterFactory _assignmentUpdaterFactory;
         private readonly TimeProvider _timeProvider;
         private readonly LicenseResolver _licenseReader;
+        private readonly CategoryAutomaticAssignmentService categoryAutomaticAssignmentService;
+
+        private ILogger logger => _logger;
 
         public bool CanEditUsers => true;
 
@@ -83,6 +86,7 @@ namespace Oblatix.ManicTime.Server.Users
             TagCombinationListDatabase tagCombinationListDatabase,
             AnnualLeaveDatabase annualLeaveDatabase,
             AssignmentUpdaterFactory assignmentUpdaterFactory,
+            CategoryAutomaticAssignmentService categoryAutomaticAssignmentService,
             TimeProvider timeProvider)
         {
             _userDatabase = userDatabase;
@@ -104,6 +108,7 @@ namespace Oblatix.ManicTime.Server.Users
             _annualLeaveDatabase = annualLeaveDatabase;
             _assignmentUpdaterFactory = assignmentUpdaterFactory;
             _timeProvider = timeProvider;
+            this.categoryAutomaticAssignmentService = categoryAutomaticAssignmentService;
             // LicenseResolver is taken from the service provider rather than as a constructor
             // parameter. Construction throws if it is not registered.
             _licenseReader = serviceProvider.GetRequiredService<LicenseResolver>();
@@ -112,41 +117,6 @@ namespace Oblatix.ManicTime.Server.Users
         private readonly AsyncLockWithKey _getOrCreateUserLock = new AsyncLockWithKey(true);
         
         #region CRUD
-
-        public async Task DeleteAsync(int userId, CancellationToken cancellationToken)
-        {
-            // Dependent data is removed before the user row. Assignments that reference this user
-            // as a member are deleted first.
-            await _userDatabase.DeleteUserProductivityStateAssignmentsForAllMembersAsync(userId, cancellationToken).ConfigureAwait(false);
-            await _userDatabase.DeleteUserProductivityAssignmentsForAllMembersAsync(userId, cancellationToken).ConfigureAwait(false);
-
-            await _serverRoleDatabase.UnassignRoleAsync(userId, cancellationToken).ConfigureAwait(false);
-            await _teamDatabase.UnassignAllUserTeamsAsync(userId, cancellationToken).ConfigureAwait(false);
-            await _leaveService.DeleteUserLeavesAsync(userId, cancellationToken).ConfigureAwait(false);
-            await _leaveTypeDatabase.UnassignAllRolesAsync(userId, cancellationToken).ConfigureAwait(false);
-            await _userDatabase.DeleteUserAssignedProductivityStatesRulesAsync(userId, cancellationToken).ConfigureAwait(false);
-            await _userDatabase.DeleteUserAssignedProductivityRulesAsync(userId, cancellationToken).ConfigureAwait(false);
-            await _userDatabase.DeleteUserProductivityStateAssignmentForMemberAsync(userId, cancellationToken).ConfigureAwait(false);
-            await _timelineService.RemoveUserClientTimelineAsync(userId, cancellationToken).ConfigureAwait(false);
-            await _notificationService.DeleteNotificationsForUserAsync(userId, cancellationToken).ConfigureAwait(false);
-            await _tagCombinationListDatabase.DropTableForUserAsync(userId, cancellationToken).ConfigureAwait(false);
-            await _annualLeaveDatabase.DeleteAllUserAnnualLeaveSettingsAsync(userId, cancellationToken).ConfigureAwait(false);
-            // The user row may already be gone. The cleanup above and below still runs, so calling
-            // this again for a missing id is harmless.
-            var user = await _userDatabase.GetAsync(userId, cancellationToken).ConfigureAwait(false);
-            if (user != null) await _userDatabase.DeleteUserAsync(user, cancellationToken).ConfigureAwait(false);
-            // This runs only after the user's role was unassigned and the row deleted, so roles
-            // this user alone belonged to are removed as well.
-            await _serverRoleDatabase.DeleteRolesLeftWithoutMembersAsync(cancellationToken).ConfigureAwait(false);
-            await _screenshotsDiagnosticsService.ClearCachedDataAsync(cancellationToken).ConfigureAwait(false);
-            // The sweep covers every deleted user, not only this one.
-            await RemoveAllDeletedUserReferencesAsync(cancellationToken).ConfigureAwait(false);
-        }
-
-        public async Task RemoveAllDeletedUserReferencesAsync(CancellationToken cancellationToken)
-        {
-            await _userDatabase.RemoveAllDeletedUserReferencesAsync(cancellationToken).ConfigureAwait(false);
-        }
 
         #endregion
 
@@ -285,190 +255,6 @@ namespace Oblatix.ManicTime.Server.Users
         }
 
         #endregion
-
-        /// <summary>
-        /// Sources are handled one at a time, each under its own name lock. The results come back
-        /// in input order, and one failing source stops the whole batch.
-        /// </summary>
-        public async Task<ServerUser[]> GetOrCreateUsersAsync(IEnumerable<IUserSource> userSources, CancellationToken cancellationToken)
-        {
-            // A null sequence is rejected at once rather than failing inside the loop.
-            if (userSources == null) throw new ArgumentNullException(nameof(userSources));
-
-            var result = new List<ServerUser>();
-
-            foreach (var userSource in userSources)
-            {
-                var qr = await GetOrCreateUserAsync(userSource, cancellationToken).ConfigureAwait(false);
-
-                result.Add(qr.ServerUser);
-            }
-
-            return result.ToArray();
-        }
-
-        public async Task<GetOrCreateUserResult> GetOrCreateUserAsync(IUserSource userSource, CancellationToken cancellationToken)
-        {
-            // Creation is serialized per user name. Two concurrent calls for the same name take
-            // turns, so the second one finds the row the first created instead of inserting a
-            // duplicate. Calls for different names still run in parallel.
-            using (await _getOrCreateUserLock.LockAsync(userSource.UserName, cancellationToken))
-            {
-                return await GetOrCreateUserAsyncLockedInternal(userSource, cancellationToken).ConfigureAwait(false);
-            }
-        }
-
-        /// <summary>
-        /// This looks up by name only and never creates a user, archives one or takes the lock.
-        /// </summary>
-        public async Task<ServerUser?> GetAsync(IUserSource userSource, CancellationToken cancellationToken)
-        {
-            var user = await _userDatabase.GetAsync(userSource.UserName, cancellationToken);
-            return user;
-        }
-
-        private async Task<GetOrCreateUserResult> GetOrCreateUserAsyncLockedInternal(IUserSource userSource, CancellationToken cancellationToken)
-        {
-            var clientUser = await _userDatabase.GetUserByInstallationGuid(userSource.InstallationGuid, cancellationToken);
-            var user = await _userDatabase.GetAsync(userSource.UserName, cancellationToken).ConfigureAwait(false);
-
-            // The installation GUID already belongs to a user with a different name, so the client
-            // has come back under a new identity. The old row must give up its UniqueId so that
-            // the new identity can be looked up or created below.
-            if (clientUser != null && userSource.UserName != clientUser.UserName)
-            {
-                _logger.LogWarning($"Client Unc path changed: from {clientUser.UserName} to {userSource.UserName}");
-                
-                // With a non-blank new name, the old user is archived and stops being matched by
-                // GUID. With a blank name, the old user stays active and only loses its
-                // installation id.
-                if (!string.IsNullOrWhiteSpace(userSource.UserName))
-                {
-                    clientUser.IsArchived = true;
-                    clientUser.ArchivedAt = DateTime.UtcNow;
-                    clientUser.UniqueId = null;
-
-                    await _userDatabase.AddOrUpdateUserAsync(clientUser, cancellationToken);
-
-
-                    _logger.LogWarning($"Client {clientUser.UserName} is archived as new UNC {userSource.UserName} arrived with same installation GUID.");
-                }
-                else
-                {
-                    _logger.LogDebug("Unset installation id for client with user: {UserName}", clientUser.UserName);
-                    
-                    clientUser.UserInstallationId = null;
-                    clientUser.UniqueId = null;
-
-                    await _userDatabase.AddOrUpdateUserAsync(clientUser, cancellationToken);
-                }
-
-                
-                // Dropping the GUID match sends the call on to the lookup by user name, or to
-                // creating a new user.
-                clientUser = null;
-            }
-
-            if (clientUser != null)
-            {
-                var c = new GetOrCreateUserSearchContext
-                    { Result = clientUser, SearchedBy = GetOrCreateUserResultType.FoundByGuid, SearchedField = userSource.InstallationGuid };
-                await OnUserResultAsync(c);
-                return new GetOrCreateUserResult(){ServerUser = c.Result!, ResultType = c.SearchedBy};
-            }
-            
-            if (user != null)
-            {
-                // An existing installation id is never overwritten. Only an empty or whitespace id
-                // takes the incoming GUID.
-                if (string.IsNullOrWhiteSpace(user.UserInstallationId) == true)
-                {
-                    user.UserInstallationId = userSource.InstallationGuid;
-                }
-                
-                var c = new GetOrCreateUserSearchContext
-                    { Result = user, SearchedBy = GetOrCreateUserResultType.FoundByUserName, SearchedField = userSource.UserName };
-
-                await OnUserResultAsync(c);
-                return new GetOrCreateUserResult(){ServerUser = c.Result!, ResultType = c.SearchedBy};
-            }
-            
-            // Once neither the GUID nor the name matches, creation is the only path left, and it
-            // is refused when automatic creation is off.
-            if (!_multitenancySettings.AllowAutomaticUserCreation)
-                throw new UserNotFoundException();
-
-            var newUser = await CreateUserAsync(userSource, cancellationToken).ConfigureAwait(false);
-
-            var newContext = new GetOrCreateUserSearchContext
-            {
-                Result = newUser, SearchedBy = GetOrCreateUserResultType.Created
-            };
-            
-            await OnUserResultAsync(newContext);
-            return new GetOrCreateUserResult(){ServerUser = newContext.Result!, ResultType = newContext.SearchedBy};
-        }
-
-        public async Task<ServerUser> CreateUserAsync(IUserSource manicTimeUser, CancellationToken cancellationToken)
-        {
-            // Only Windows users need a valid licence. Client users are still created when no
-            // valid licence is installed.
-            var licenseValidationResult = _licenseReader.IsValidLicenseInstalled();
-
-            var userType = manicTimeUser.GetUserType();
-            
-            if (!licenseValidationResult && userType == UserType.Windows)
-            {
-                _logger.LogInformation("Trying to create Windows user {userName} in invalid license mode, so we ignore this operation.", manicTimeUser.UserName);
-                // The exception is thrown before anything is written, so a refused Windows user
-                // leaves no row behind.
-                throw new UnauthorizedAccessException(
-                    "Trying to create Windows user in invalid license mode");
-            }
-            var user = await _userDatabase.AddOrUpdateUserAsync(new ServerUser
-            {
-                UserName = manicTimeUser.UserName,
-                ComputerName = manicTimeUser.ComputerName,
-                ClientVersion = manicTimeUser.ClientVersion,
-                CreatedAt = _timeProvider.GetUtcNow(),
-                UserInstallationId = manicTimeUser.InstallationGuid,
-                UserType = userType
-            }, cancellationToken).ConfigureAwait(false);
-
-            // New-user settings are applied to the returned object after the database write. Any
-            // user type other than Windows or Client gets no configured settings. A missing
-            // NewUserSettings section passes null.
-            switch (userType)
-            {
-                case UserType.Windows:
-                    
-                    user = UpdateUserSettingsFromConfiguration(user, _globalAppSettings.NewUserSettings?.Windows);
-                    break;
-                case UserType.Client:
-                    user = UpdateUserSettingsFromConfiguration(user, _globalAppSettings.NewUserSettings?.Client);
-                    break;
-            }
-
-            _logger.LogInformation("Created new user {user} with userType {userType}", manicTimeUser.UserName, user.UserType);
-
-            return user;
-        }
-
-        public async Task<ServerUser?> UnlockUserAsync(IUserSource user, CancellationToken cancellationToken)
-        {
-            // Unlocking can create the user when it is unknown and automatic creation is allowed.
-            // A null lock time means unlocked.
-            var userId = await GetOrCreateUserAsync(user, cancellationToken);
-            return await _userDatabase.UpdateUserLockedAsync(userId.ServerUser.Id, null, cancellationToken).ConfigureAwait(false);
-        }
-
-        public async Task<ServerUser> LockUserAsync(IUserSource user, CancellationToken cancellationToken)
-        {
-            // Locking can also create the user. The stored lock time is the current UTC time as a
-            // DateTime.
-            var serverUser = await GetOrCreateUserAsync(user, cancellationToken);
-            return await _userDatabase.UpdateUserLockedAsync(serverUser.ServerUser.Id, _timeProvider.GetUtcNow().DateTime, cancellationToken).ConfigureAwait(false);
-        }
 
         /// <summary>
         /// A null team id is passed through as given to the database.

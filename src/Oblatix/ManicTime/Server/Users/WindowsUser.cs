@@ -11,6 +11,7 @@ public class WindowsUser : IUserSource {
 
     public string UserKey { get; }
     public string Username { get; }
+    public string? Sid => this.UserKey;
 
     /// <summary>
     /// UserKey holds the security identifier; without a lookup delegate, GetUserDetailsAsync always

@@ -30,6 +30,9 @@ public class WindowsUserFinder : IWindowsUserFinder {
     }
 
     [SupportedOSPlatform("windows")]
+    public string? TryGetUserFullName(ServerUser user) => this.GetUserDetailsAsync(user.UserKey, CancellationToken.None).GetAwaiter().GetResult()?.Name;
+
+    [SupportedOSPlatform("windows")]
     public Task<UserDetails?> GetUserDetailsAsync(string securityIdentifier, CancellationToken cancellationToken) {
 
         return Task.Run(() => {

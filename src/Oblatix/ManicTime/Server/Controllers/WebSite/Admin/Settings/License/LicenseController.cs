@@ -38,7 +38,7 @@ public class LicenseController : Controller
             return null;
         }
         // A trial reports only the seat count; name, key and expiry stay null.
-        if (licenseData.LicenseType.Kind == LicenseMode.Trial)
+        if (licenseData.LicenseType.Kind == LicenseKeyKind.Trial)
         {
             return new LicenseViewModel
             {
@@ -70,7 +70,7 @@ public class LicenseController : Controller
         try
         {
             // Trimming stops pasted spaces from failing the check. Null input stays null.
-            var licenseCheckInfo = _licenseDataProvider.CheckSoftwareIdLicense(licenseName?.Trim(), licenseKey?.Trim());
+            var licenseCheckInfo = _licenseDataProvider.GetLicenseStatus(licenseName?.Trim(), licenseKey?.Trim());
             return licenseCheckInfo == null
                 ? LicenseCheckResult.InvalidLicenseKey
                 : licenseCheckInfo.IsActive

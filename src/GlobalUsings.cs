@@ -1,0 +1,9 @@
+global using Dapper;
+global using Microsoft.AspNetCore.Authorization;
+global using Microsoft.AspNetCore.Mvc;
+global using Oblatix.ManicTime.Server.ClientSettings.Dto;
+global using Oblatix.ManicTime.Server.Security;
+global using Oblatix.ManicTime.Shared.AppSettings;
+global using Oblatix.ManicTime.Shared.Helpers;
+global using Oblatix.ManicTime.Shared.Http;
+global using Oblatix.ManicTime.Shared.Users;

@@ -1,0 +1,3 @@
+namespace Oblatix.ManicTime.Server.Plugins.TagCombinationsStore;
+
+public record TagCombinationList(int Id, string Name, string[] TagCombinations);

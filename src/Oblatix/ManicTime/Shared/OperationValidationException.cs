@@ -1,0 +1,3 @@
+namespace Oblatix.ManicTime.Shared;
+
+public class OperationValidationException(string message) : Exception(message);

@@ -1,0 +1,3 @@
+namespace Oblatix.ManicTime.Shared.Timelines;
+
+public record Timeline(string TimelineKey, int OwnerId, string? Username, string SchemaName, TimelineTag[] Tags);
