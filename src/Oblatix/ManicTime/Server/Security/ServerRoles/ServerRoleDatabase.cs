@@ -16,28 +16,8 @@ public class ServerRoleDatabase(JsonFileStore store)
     /// A role with Id 0 is added with the next free Id; any other replaces the stored role with its
     /// Id, or is added when none is stored.
     /// </summary>
-    public Task SaveAsync(ServerRole role, CancellationToken cancellationToken)
-    {
-        return store.UpdateAsync<ServerRole, ServerRole>(Table, roles =>
-        {
-            if (role.Id == 0)
-            {
-                role = role with { Id = roles.Count == 0 ? 1 : roles.Max(r => r.Id) + 1 };
-            }
-
-            var index = roles.FindIndex(r => r.Id == role.Id);
-            if (index < 0)
-            {
-                roles.Add(role);
-            }
-            else
-            {
-                roles[index] = role;
-            }
-
-            return role;
-        }, cancellationToken);
-    }
+    public Task SaveAsync(ServerRole role, CancellationToken cancellationToken) =>
+        store.SaveWithIdAsync(Table, role, r => r.Id, (r, id) => r with { Id = id }, cancellationToken);
 
     /// <summary>
     /// Takes the user out of every role; roles left without users are kept.
