@@ -67,6 +67,7 @@ public class SecurityTests
         await RefusedAsync(client.GetAsync("/ui-api/screenshotsSettings"));
         await RefusedAsync(client.PostAsync("/ui-api/screenshotsSettings?screenshotsEnabled=true&isPathDefault=true", null));
         await RefusedAsync(client.GetAsync("/ui-api/setup"));
+        await RefusedAsync(client.GetAsync("/ui-api/setup/checkUser?clientUsername=user@example.com"));
         await RefusedAsync(client.PostAsync("/ui-api/setup", null));
         await RefusedAsync(client.PostAsync("/ui-api/license", JsonContent.Create(new { licenseType = "trial" })));
         Assert.Equal(stored, Stored(factory.DataDir));

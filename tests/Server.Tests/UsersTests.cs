@@ -293,7 +293,10 @@ public sealed class UsersTests : IDisposable
         var w1 = await Save(Windows("S-1", "a") with { Source = ImportSource.Windows, Spid = "sp", AdsPath = "p", Archived = true });
         var w2 = await Save(w1 with { UserId = 0 });
         var group = await _s.GetAllowedOperationsAsync([w1, w2], w1.UserId);
-        Assert.Equal("Delete Delete", $"{group[w1.UserId].Single()} {group[w2.UserId].Single()}");
+        Assert.Equal($"{edit | Op.Activate} Delete", $"{group[w1.UserId].Single()} {group[w2.UserId].Single()}");
+        // Beside user 1 the group may not edit email or authentication.
+        var withAdmin = await _s.GetAllowedOperationsAsync([w1 with { UserId = 1 }, w1], w1.UserId);
+        Assert.Equal(edit & ~(Op.EditEmail | Op.EditAuthentication) | Op.Activate, withAdmin[w1.UserId].Single());
 
         Op[] edits = [Op.EditGeneral, Op.EditSettings, Op.EditTimelines, Op.EditExceptions, Op.EditEmail, Op.EditAuthentication];
         var resolved = await _s.ResolveUsersAllowedOperationsAsync([admin, bob], 1, default);

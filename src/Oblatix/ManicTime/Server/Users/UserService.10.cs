@@ -88,7 +88,7 @@ public partial class UserService : IUserService {
         
         var users = await _userDatabase.GetAsync(UserDatabaseQuery.All
                 .WithUserTypeAndKey(manicTimeUser.UserType, manicTimeUser.UserKey),
-                CancellationToken.None)
+                cancellationToken)
             .ConfigureAwait(continueOnCapturedContext: false);
 
         // SingleOrDefault throws if more than one user matches, so type and key must identify at

@@ -86,13 +86,13 @@ namespace Oblatix.ManicTime.Server.Users
                 inner join data_component dc on udt.data_component_id = dc.id
                 where dc.user_id = @userId;
 
-                delete dc
-                from data_component dc
-                where dc.user_id = @userId;
-
                 delete ads
                 from user_artificial_data_source ads
                 inner join data_component dc on ads.data_component_id = dc.id
+                where dc.user_id = @userId;
+
+                delete dc
+                from data_component dc
                 where dc.user_id = @userId;
 
                 delete udt
@@ -275,7 +275,7 @@ namespace Oblatix.ManicTime.Server.Users
 
             // When someone other than user 1 is in a group with user 1, email and authentication
             // edits are taken out of the set for the whole group.
-            if (currentUserId != 1 && groupUsers.Any(user => user.Id == 1))
+            if (currentUserId != 1 && groupUsers.Any(user => existingUsersByGroup[$"{user.Spid}:{user.ImportPassword}:{user.Source}"].Any(member => member.Id == 1)))
             {
                 editUserOperation = ServerUserOperation.EditGeneral |
                                     ServerUserOperation.EditExceptions |
@@ -291,6 +291,7 @@ namespace Oblatix.ManicTime.Server.Users
                                  (groupUser.ActivationState is UserIsActivatedLicensingState.Yes
                                      ? ServerUserOperation.Deactivate
                                      : ServerUserOperation.Activate);
+                var currentUserOperations = operations;
 
                 // The first member gets the edit and activation set. After the first member whose
                 // id is not 1, every later member gets only Delete. A member with id 1 keeps the
@@ -315,9 +316,9 @@ namespace Oblatix.ManicTime.Server.Users
                     continue;
                 }
 
-                // The current user's entry replaces whatever the member loop gave it. Operations
-                // here is whatever value was left when the loop ended.
-                allowedOperationsForUsers[groupUser.Id.Value] = new HashSet<ServerUserOperation> { operations };
+                // The current user's entry replaces whatever the member loop gave it with the
+                // group's edit and activation set.
+                allowedOperationsForUsers[groupUser.Id.Value] = new HashSet<ServerUserOperation> { currentUserOperations };
             }
 
             return allowedOperationsForUsers;

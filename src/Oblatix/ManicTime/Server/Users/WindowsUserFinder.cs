@@ -61,7 +61,7 @@ public class WindowsUserFinder : IWindowsUserFinder {
         try {
             using var principalContext = new PrincipalContext(contextType);
 
-            var user = UserPrincipal.FindByIdentity(principalContext, securityIdentifier);
+            using var user = UserPrincipal.FindByIdentity(principalContext, securityIdentifier);
             if (user != null) {
                 // DisplayName may be unset, so the principal's Name stands in; EmailAddress may
                 // stay null.

@@ -47,6 +47,8 @@ public class SetupController : Controller
         bool updateClientPassword,
         CancellationToken cancellationToken)
     {
+        this._authorizationTokenAccessor.Token.AssertAuthorized(Operation.CreateSetup);
+
         try
         {
             if (string.IsNullOrEmpty(clientUsername))
