@@ -17,17 +17,24 @@ public static class JsonFileStoreExtensions
                 record = withId(record, records.Count == 0 ? 1 : records.Max(getId) + 1);
             }
 
-            var index = records.FindIndex(r => getId(r) == getId(record));
-            if (index < 0)
-            {
-                records.Add(record);
-            }
-            else
-            {
-                records[index] = record;
-            }
-
+            records.ReplaceOrAdd(record, r => getId(r) == getId(record));
             return record;
         }, cancellationToken);
+    }
+
+    /// <summary>
+    /// Replaces the first record that matches, or adds the record when none does.
+    /// </summary>
+    public static void ReplaceOrAdd<T>(this List<T> records, T record, Predicate<T> match)
+    {
+        var index = records.FindIndex(match);
+        if (index < 0)
+        {
+            records.Add(record);
+        }
+        else
+        {
+            records[index] = record;
+        }
     }
 }

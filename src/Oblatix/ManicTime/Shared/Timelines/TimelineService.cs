@@ -22,15 +22,7 @@ public class TimelineService(JsonFileStore store, ILogger<TimelineService> logge
     {
         return store.UpdateAsync<Timeline, bool>(Table, timelines =>
         {
-            var index = timelines.FindIndex(t => t.TimelineKey == timeline.TimelineKey);
-            if (index < 0)
-            {
-                timelines.Add(timeline);
-            }
-            else
-            {
-                timelines[index] = timeline;
-            }
+            timelines.ReplaceOrAdd(timeline, t => t.TimelineKey == timeline.TimelineKey);
             return true;
         }, cancellationToken);
     }
