@@ -28,9 +28,7 @@ public partial class UserService : IUserService
          null, null, null, null, hash, 1, null);
       if (valid == false)
          newUser = newUser.Archive();
-      var serverUser = await _userDatabase.SaveAsync(newUser, cancellationToken).ConfigureAwait(false);
-      return serverUser;
-
+      return await _userDatabase.SaveAsync(newUser, cancellationToken).ConfigureAwait(false);
    }
 
    public async Task<ServerUser?> DeactivateUserAsync(ServerUser serverUser,
@@ -40,10 +38,9 @@ public partial class UserService : IUserService
       var user = existing.SingleOrDefault();
       // An unknown user gives null rather than an exception, unlike ChangeUserEmailAsync.
       if (user == null)
-         return null!;
-      var deletedUser = user.Deactivate();
-      var archivedUser = await _userDatabase.SaveAsync(deletedUser, cancellationToken).ConfigureAwait(false);
-      return archivedUser;
+         return null;
+      var deactivatedUser = user.Deactivate();
+      return await _userDatabase.SaveAsync(deactivatedUser, cancellationToken).ConfigureAwait(false);
    }
 
    public async Task ChangeUserEmailAsync(int userId, string email,
@@ -55,7 +52,7 @@ public partial class UserService : IUserService
 
       var existingUser = resultExisting.SingleOrDefault();
       if (existingUser == null)
-         throw new NotFoundException($"User with id {userId}"+ " could not be found.");
+         throw new NotFoundException($"User with id {userId} could not be found.");
 
       // A ManicTime user's e-mail also becomes its username and key, while a Windows user keeps
       // its name and key and only the e-mail field changes. Any other user type fails as not

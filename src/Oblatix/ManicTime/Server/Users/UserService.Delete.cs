@@ -19,7 +19,7 @@ namespace Oblatix.ManicTime.Server.Users
             int userId,
             CancellationToken cancellationToken)
         {
-            using var tr = Profiler.Task("UserService.Delete");
+            using var profiler = Profiler.Task("UserService.Delete");
             var all = await _userDatabase.GetAsync(UserDatabaseQuery.All.WithUserIds(userId), cancellationToken).ConfigureAwait(false);
             var user = all.SingleOrDefault();
             // An unknown or already deleted user returns quietly, so repeated calls are harmless

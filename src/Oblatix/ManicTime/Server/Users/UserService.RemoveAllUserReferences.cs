@@ -70,7 +70,7 @@ namespace Oblatix.ManicTime.Server.Users
             var teams = await _teamDatabase.GetAllAsync(cancellationToken).ConfigureAwait(false);
             // Only teams that list the user are rewritten; the rest are left unsaved.
             foreach (var team in teams)
-                if (team.Members.Any(_ => _.UserId == user.UserId))
+                if (team.Members.Any(member => member.UserId == user.UserId))
                     await _teamDatabase.SaveAsync(
                         team.RemoveMember(user.UserId),
                         cancellationToken).ConfigureAwait(false);

@@ -73,8 +73,7 @@ namespace Oblatix.ManicTime.Server.Users
 			var hashedToken = SecretHasher.Hash(manicTimeUser.Token);
 			var hashedCookieSecret = SecretHasher.Hash(manicTimeUser.CookieSecret);
 			var updateUser = user.ResetPassword(hashedPassword, hashedToken, hashedCookieSecret);
-			var updatedUser = await _userDatabase.SaveAsync(updateUser, cancellationToken).ConfigureAwait(false);
-			return updatedUser;
+			return await _userDatabase.SaveAsync(updateUser, cancellationToken).ConfigureAwait(false);
 		}
 	}
 }

@@ -106,9 +106,9 @@ public partial class UserService : IUserService {
         var token = SecretHasher.Hash(manicTimeUser.Token);
         var cookieSecret = SecretHasher.Hash(manicTimeUser.CookieSecret);
 
-        var user2 = serverUser.Unlock(password, token, cookieSecret);
-        user2 = await _userDatabase.SaveAsync(user2, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
+        var unlockedUser = serverUser.Unlock(password, token, cookieSecret);
+        unlockedUser = await _userDatabase.SaveAsync(unlockedUser, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
         
-        return user2;
+        return unlockedUser;
     }
 }

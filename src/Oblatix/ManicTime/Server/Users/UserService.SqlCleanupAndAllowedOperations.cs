@@ -213,7 +213,7 @@ namespace Oblatix.ManicTime.Server.Users
             // Stored data is removed before the category assignment service hears about it. If the
             // delete throws, the service is not told.
             await RemoveAllUserReferences(serverUser, cancellationToken);
-            await categoryAutomaticAssignmentService.OnUserRemovedAsync(serverUser.Id.Value, cancellationToken);
+            await _categoryAutomaticAssignmentService.OnUserRemovedAsync(serverUser.Id.Value, cancellationToken);
             return serverUser;
         }
 
@@ -296,11 +296,11 @@ namespace Oblatix.ManicTime.Server.Users
                 // The first member gets the edit and activation set. After the first member whose
                 // id is not 1, every later member gets only Delete. A member with id 1 keeps the
                 // set it was given and doesn't change it for the ones after.
-                foreach(var excludedUser in existingUsersByGroup[$"{groupUser.Spid}:{groupUser.ImportPassword}:{groupUser.Source}"])
+                foreach(var groupMember in existingUsersByGroup[$"{groupUser.Spid}:{groupUser.ImportPassword}:{groupUser.Source}"])
                 {
-                    allowedOperationsForUsers[excludedUser.Id!.Value] = new HashSet<ServerUserOperation> { operations };
+                    allowedOperationsForUsers[groupMember.Id!.Value] = new HashSet<ServerUserOperation> { operations };
 
-                    if (excludedUser.Id is null || excludedUser.Id == 1)
+                    if (groupMember.Id is null || groupMember.Id == 1)
                     {
                         continue;
                     }
@@ -310,7 +310,7 @@ namespace Oblatix.ManicTime.Server.Users
 
                 if (groupUser.Deleted || groupUser.Id is null || groupUser.AdsPath is null)
                 {
-                    logger.Error($"Processing users group ({groupUser.Id}/{groupUser.UserId}) with AdsPath {groupUser.AdsPath} " +
+                    _logger.LogError($"Processing users group ({groupUser.Id}/{groupUser.UserId}) with AdsPath {groupUser.AdsPath} " +
                         $"with exactly one user marked as deleted/null id but there also isn't a user with " +
                         $"id = {currentUserId}.");
                     continue;
@@ -332,7 +332,7 @@ namespace Oblatix.ManicTime.Server.Users
         {
             if (user.Id is null)
             {
-                logger.Error($"Trying to check allowed operations for user without id.");
+                _logger.LogError("Trying to check allowed operations for user without id.");
             }
 
             // Only this one user is passed in, so a group can form only from this user.

@@ -60,9 +60,7 @@ namespace Oblatix.ManicTime.Server.Users
         private readonly AssignmentUpdaterFactory _assignmentUpdaterFactory;
         private readonly TimeProvider _timeProvider;
         private readonly LicenseResolver _licenseReader;
-        private readonly CategoryAutomaticAssignmentService categoryAutomaticAssignmentService;
-
-        private ILogger logger => _logger;
+        private readonly CategoryAutomaticAssignmentService _categoryAutomaticAssignmentService;
 
         public bool CanEditUsers => true;
 
@@ -108,7 +106,7 @@ namespace Oblatix.ManicTime.Server.Users
             _annualLeaveDatabase = annualLeaveDatabase;
             _assignmentUpdaterFactory = assignmentUpdaterFactory;
             _timeProvider = timeProvider;
-            this.categoryAutomaticAssignmentService = categoryAutomaticAssignmentService;
+            _categoryAutomaticAssignmentService = categoryAutomaticAssignmentService;
             // LicenseResolver is taken from the service provider rather than as a constructor
             // parameter. Construction throws if it is not registered.
             _licenseReader = serviceProvider.GetRequiredService<LicenseResolver>();
@@ -116,10 +114,6 @@ namespace Oblatix.ManicTime.Server.Users
         
         private readonly AsyncLockWithKey _getOrCreateUserLock = new AsyncLockWithKey(true);
         
-        #region CRUD
-
-        #endregion
-
         #region  AD
 
         [SupportedOSPlatform("windows")]
