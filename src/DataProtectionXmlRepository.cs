@@ -55,8 +55,7 @@ internal class FileXmlRepository(
 		var files = dir.EnumerateFileSystemInfos("*.xml", SearchOption.TopDirectoryOnly);
 		// Files that fail to load come back as null and are dropped, so one bad file does not stop
 		// the rest from loading.
-		var xElements = files.Select(ToXElement).Where(x => x is not null).Cast<XElement>().ToArray();
-		return xElements;
+		return files.Select(ToXElement).Where(x => x is not null).Cast<XElement>().ToArray();
 
 		XElement? ToXElement(FileSystemInfo x) => LoadElement(x.FullName);
 	}
@@ -99,8 +98,7 @@ internal class FileXmlRepository(
 
 	private DirectoryInfo GetDir()
 	{
-		var dir = new DirectoryInfo(Path.Combine(settings.DataDir(), "AspNetCoreDataProtection"));
-		return dir;
+		return new DirectoryInfo(Path.Combine(settings.DataDir(), "AspNetCoreDataProtection"));
 	}
 
 	private static bool Valid(char x) =>

@@ -8,21 +8,21 @@ using System.Xml.Linq;
 internal static class XmlEncryptionHelper
 {
 	private static Func<byte[]>? _key;
-	private static Func<byte[]>? _salt;
+	private static Func<byte[]>? _iv;
 
 	internal static void SetKey(byte[] key) => _key = () => key;
-	internal static void SetIv(byte[] iv) => _salt = () => iv;
+	internal static void SetIv(byte[] iv) => _iv = () => iv;
 
 	public static byte[] EncryptXml(XElement root)
 	{
-		if (_key is null || _salt is null)
+		if (_key is null || _iv is null)
 		{
 			throw new InvalidOperationException("Encryption functions are not set. Call SharedReportsExtensions.SetEncryptionFunctions first.");
 		}
 
 		using var aes = Aes.Create();
 		// The same IV is used for every file, so equal XML always yields equal bytes.
-		using var encryptor = aes.CreateEncryptor(_key(), _salt());
+		using var encryptor = aes.CreateEncryptor(_key(), _iv());
 		using var memoryStream = new MemoryStream();
 
 		using (var cryptoStream = new CryptoStream(memoryStream, encryptor, CryptoStreamMode.Write))
@@ -33,19 +33,18 @@ internal static class XmlEncryptionHelper
 			cryptoStream.FlushFinalBlock();
 		}
 
-		var encryptedBytes = memoryStream.ToArray();
-		return encryptedBytes;
+		return memoryStream.ToArray();
 	}
 
 	public static XElement DecryptXml(byte[] data)
 	{
-		if (_key is null || _salt is null)
+		if (_key is null || _iv is null)
 		{
 			throw new InvalidOperationException("Encryption functions are not set. Call SharedReportsExtensions.SetEncryptionFunctions first.");
 		}
 
 		using var aes = Aes.Create();
-		using var decryptor = aes.CreateDecryptor(_key(), _salt());
+		using var decryptor = aes.CreateDecryptor(_key(), _iv());
 		using var memoryStream = new MemoryStream();
 		using var cryptoStream = new CryptoStream(memoryStream, decryptor, CryptoStreamMode.Write);
 		cryptoStream.Write(data);
@@ -54,8 +53,6 @@ internal static class XmlEncryptionHelper
 		cryptoStream.FlushFinalBlock();
 		// Rewinds so XElement.Load reads the plaintext from the start.
 		memoryStream.Position = 0;
-		var xml = XElement.Load(memoryStream);
-
-		return xml;
+		return XElement.Load(memoryStream);
 	}
 }
