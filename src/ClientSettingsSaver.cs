@@ -14,7 +14,7 @@ internal static class ClientSettingsSaver
     /// With hidePassword the client password is removed from the content (in place), so the admin
     /// view never receives it; without it the content stays as stored.
     /// </summary>
-    public static void yok(DeploymentFileDto? content, bool hidePassword)
+    public static void PrepareDeploymentContent(DeploymentFileDto? content, bool hidePassword)
     {
         if (hidePassword && content?.Server != null)
         {

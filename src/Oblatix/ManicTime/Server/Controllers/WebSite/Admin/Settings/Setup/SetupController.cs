@@ -34,7 +34,7 @@ public class SetupController : Controller
 
         var snapshot = this._globalAppSettings.GetSnapshot();
         var deploymentContent = snapshot.GetDeploymentContent();
-        ClientSettingsSaver.yok(deploymentContent, true);
+        ClientSettingsSaver.PrepareDeploymentContent(deploymentContent, true);
 
         return deploymentContent;
     }
@@ -80,7 +80,7 @@ public class SetupController : Controller
             if (!updateClientPassword)
             {
                 var deploymentContent = this._globalAppSettings.GetSnapshot().GetDeploymentContent();
-                ClientSettingsSaver.yok(deploymentContent, false);
+                ClientSettingsSaver.PrepareDeploymentContent(deploymentContent, false);
 
                 clientPassword = deploymentContent?.Server?.Password;
             }
