@@ -66,9 +66,9 @@ public static class LegacyEntityTextDataHelper
     }
 
     public static string? GetTextDataFromActivity(
-        string schemaName, string entityTypeName, int? relactedActivityId, string? activityNotes, ExpandoObject? other)
+        string schemaName, string entityTypeName, int? relatedActivityId, string? activityNotes, ExpandoObject? other)
     {
-        return GetTextData(schemaName, entityTypeName, relactedActivityId, activityNotes, other);
+        return GetTextData(schemaName, entityTypeName, relatedActivityId, activityNotes, other);
     }
 
     public static string? GetTextDataFromGroup(string schemaName, string entityTypeName, ExpandoObject? other)
@@ -76,13 +76,13 @@ public static class LegacyEntityTextDataHelper
         return GetTextData(schemaName, entityTypeName, null, null, other);
     }
 
-    private static string? GetTextData(string schemaName, string entityTypeName, int? relactedActivityId, string? activityNotes, ExpandoObject? other)
+    private static string? GetTextData(string schemaName, string entityTypeName, int? relatedActivityId, string? activityNotes, ExpandoObject? other)
     {
         // With no extra values, related activity or notes there is nothing to write, so null is
         // returned.
         if (other == null || !other.Any())
         {
-            if (relactedActivityId == null && activityNotes == null)
+            if (relatedActivityId == null && activityNotes == null)
             {
                 return null;
             }
@@ -99,9 +99,9 @@ public static class LegacyEntityTextDataHelper
             ? other.AsEnumerable()
             : Enumerable.Empty<KeyValuePair<string, object>>();
 
-        if (relactedActivityId != null)
+        if (relatedActivityId != null)
         {
-            data = data.Append(new KeyValuePair<string, object>("RelatedActivityId", relactedActivityId.Value));
+            data = data.Append(new KeyValuePair<string, object>("RelatedActivityId", relatedActivityId.Value));
         }
 
         if (activityNotes != null)

@@ -61,7 +61,7 @@ public static class LegacyEntityValueFactory
             .Append(new KeyValuePair<string, object>("groupId", activity.GroupId != null ? groups[activity.GroupId].EntityId : (int?)null))
             .Append(new KeyValuePair<string, object>("groupListId", activity.GroupListId != null ? groupLists[activity.GroupListId].EntityId : (int?)null))
             .Append(new KeyValuePair<string, object>("isActive", activity.IsActive))
-            .Append((KeyValuePair<string, object>)interval.CreateFieldValue())
+            .Append(interval.CreateFieldValue())
             .ToArray());
     }
 }

@@ -44,7 +44,6 @@ public class WindowsUser : IUserSource {
         // seconds from UserService; disposing it releases its timer.
         using var cancellationTokenSource = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
         cancellationTokenSource.CancelAfter(timeout);
-        UserDetails? userDetails = await this._getUserDetailsBySidAsync(this.UserKey, cancellationTokenSource.Token);
-        return userDetails;
+        return await this._getUserDetailsBySidAsync(this.UserKey, cancellationTokenSource.Token);
     }
 }

@@ -6,16 +6,16 @@ namespace Oblatix.ManicTime.Server.UserDataMoving.Target;
 /// </summary>
 public class ScreenshotDocumentsResource
 {
-    public string? OpenIdConnectUserId { get; set; } = null!;
-    public string? EnvironmentId { get; set; } = null!;
+    public string? OpenIdConnectUserId { get; set; }
+    public string? EnvironmentId { get; set; }
     public DateTimeOffset ScreenshotTime { get; set; }
     public long Sequence { get; set; }
 
-    public static ScreenshotDocumentsResource Create(string? OpenIdConnectUserId, string? environmentId, DateTimeOffset screenshotTime, long sequence)
+    public static ScreenshotDocumentsResource Create(string? openIdConnectUserId, string? environmentId, DateTimeOffset screenshotTime, long sequence)
     {
             return new ScreenshotDocumentsResource
             {
-                    OpenIdConnectUserId = OpenIdConnectUserId,
+                    OpenIdConnectUserId = openIdConnectUserId,
                     EnvironmentId = environmentId,
                     ScreenshotTime = screenshotTime,
                     Sequence = sequence

@@ -33,8 +33,7 @@ public class VisibleUsersChecker
 
     public async Task<ServerUser[]> GetAllUsersVisibleToCurrentUserAsync(CancellationToken cancellationToken = default)
     {
-        var returnedUsers = await this.GetUsersVisibleToCurrentUserAsync(null, cancellationToken).ConfigureAwait(false);
-        return returnedUsers;
+        return await this.GetUsersVisibleToCurrentUserAsync(null, cancellationToken).ConfigureAwait(false);
     }
 
     /// <summary>
