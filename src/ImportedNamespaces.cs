@@ -1,4 +1,4 @@
-// Namespaces that first-commit files import but that hold none of the types this server uses.
+// Namespaces that files here import but that hold none of the types this server uses.
 namespace Oblatix.ManicTime.Misc.Api { }
 namespace Oblatix.ManicTime.Server.AnnualLeave { }
 namespace Oblatix.ManicTime.Server.AppSettings { }
